@@ -48,6 +48,10 @@ public static class ServiceExtensions
         // Add HTTP clients and services
         AddHttpServices(services, apiSallaOptions, apiOAuthOptions);
 
+        // UseAutoAuthWasm adds the CORS and authorization middleware, which need these services
+        services.AddCors();
+        services.AddAuthorization();
+
         // Register AutoAuthWasmOptions for dependency injection
         services.AddSingleton(autoAuthWasmOptions);
 

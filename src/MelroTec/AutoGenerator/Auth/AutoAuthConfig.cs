@@ -61,7 +61,6 @@ namespace MelroTec.AutoGenerator.Auth
                 }
 
                 // Parse the JSON
-                string jsonString = jsonContent;
                 // Case-insensitive matching lets the camelCase names written by the generators
                 // bind to these PascalCase properties.
                 var options = new JsonSerializerOptions
@@ -72,7 +71,7 @@ namespace MelroTec.AutoGenerator.Auth
                 // The file must wrap everything in a top-level autoAuthWasmOptions object; without
                 // it the defaults apply. Sections absent from the file keep their class defaults,
                 // but a section written as null is set to null.
-                _options = JsonSerializer.Deserialize<AutoAuthWasmOptionsWrapper>(jsonString, options)?.AutoAuthWasmOptions
+                _options = JsonSerializer.Deserialize<AutoAuthWasmOptionsWrapper>(jsonContent, options)?.AutoAuthWasmOptions
                            ?? new AutoAuthWasmOptions();
 
                 Console.WriteLine($"✅ Loaded config from: {configFile}");
@@ -95,7 +94,7 @@ namespace MelroTec.AutoGenerator.Auth
         {
             // Clears the cache. A successful load refills _options; its return value is not needed
             // here.
-            _options = null!;
+            _options = null;
             LoadConfig();
         }
 

@@ -211,8 +211,7 @@ public static class ServiceExtensions
     private static void UseTestKeysForDevelopment(IServiceCollection services, ApiOAuthOptions apiOAuth, JwtOptions jwtOptions)
     {
         // Create RSA key for development/testing purposes
-        var rsa = System.Security.Cryptography.RSA.Create();
-        rsa.ExportParameters(false); // Export parameters for the key
+        var rsa = RSA.Create();
         var key = new RsaSecurityKey(rsa)
         {
             KeyId = "TestKey_" + Guid.NewGuid().ToString("N")[..8]

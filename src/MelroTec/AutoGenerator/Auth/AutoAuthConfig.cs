@@ -1,6 +1,4 @@
-using Microsoft.AspNetCore.Mvc.ApiExplorer;
 using System.Text.Json;
-using MelroTec.AutoGenerator.Auth;
 
 namespace MelroTec.AutoGenerator.Auth
 {

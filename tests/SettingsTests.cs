@@ -1,4 +1,3 @@
-using MelroTec.AutoGenerator.Auth;
 using Xunit;
 
 namespace MelroTec.AutoGenerator.Auth.Tests;

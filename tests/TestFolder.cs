@@ -1,5 +1,4 @@
 using System.Text.Json;
-using MelroTec.AutoGenerator.Auth;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
